@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.ServiceModel.Configuration;
 using System.ServiceModel.Channels;
 using System.ServiceModel;
 using System.ServiceModel.Description;
