@@ -1,12 +1,16 @@
-// Stand-in for the Kactus application server: a net.tcp listener (.NET Message Framing, binary session
-// encoding, no security) that hands each message of a session to its own ServicioKactus.
+// Stand-in for the Kactus application server: a net.tcp listener (.NET Message Framing, TLS transport
+// security, binary session encoding) that hands each message of a session to its own ServicioKactus.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading.Tasks;
@@ -23,6 +27,7 @@ namespace KactusServer
         readonly TcpListener escucha;
         readonly SqliteConnection baseDatos = new SqliteConnection("Data Source=:memory:");
         readonly List<TcpClient> conexiones = new List<TcpClient>();
+        readonly X509Certificate2 certificado = Certificado();
 
         public ServidorKactus(int puerto)
         {
@@ -91,11 +96,21 @@ namespace KactusServer
                 byte registro;
                 while ((registro = lector.ReadByte()) != 0x0C)
                 {
-                    if (registro == 0x02)
+                    if (registro == 0x02 || registro == 0x09)
                         lector.ReadBytes(lector.Read7BitEncodedInt());
                     else
                         lector.ReadBytes(registro == 0x00 ? 2 : 1);
+                    if (registro == 0x09)
+                    {
+                        escritor.Write((byte)0x0A);
+                        SslStream seguro = new SslStream(conexion.GetStream());
+                        seguro.AuthenticateAsServer(certificado);
+                        lector = new BinaryReader(seguro);
+                        escritor = new BinaryWriter(seguro);
+                    }
                 }
+                if (!(lector.BaseStream is SslStream))
+                    throw new IOException("Sesion sin TLS");
                 escritor.Write((byte)0x0B);
                 while ((registro = lector.ReadByte()) == 0x06)
                 {
@@ -108,7 +123,7 @@ namespace KactusServer
                 if (registro == 0x07)
                     escritor.Write((byte)0x07);
             }
-            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is AuthenticationException)
             {
             }
             lock (conexiones)
@@ -157,6 +172,28 @@ namespace KactusServer
             }
             respuesta.Headers.RelatesTo = pedido.Headers.MessageId;
             return respuesta;
+        }
+
+        // The first start makes a self-signed certificate for 127.0.0.1 and trusts it for this user.
+        static X509Certificate2 Certificado()
+        {
+            using (X509Store personal = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            using (X509Store raiz = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                personal.Open(OpenFlags.ReadWrite);
+                X509Certificate2Collection hallados = personal.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, "CN=127.0.0.1", false);
+                if (hallados.Count > 0)
+                    return hallados[0];
+                CertificateRequest pedido = new CertificateRequest("CN=127.0.0.1", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                SubjectAlternativeNameBuilder nombres = new SubjectAlternativeNameBuilder();
+                nombres.AddIpAddress(IPAddress.Loopback);
+                pedido.CertificateExtensions.Add(nombres.Build());
+                X509Certificate2 nuevo = pedido.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(5));
+                personal.Add(nuevo);
+                raiz.Open(OpenFlags.ReadWrite);
+                raiz.Add(X509CertificateLoader.LoadCertificate(nuevo.RawData));
+                return nuevo;
+            }
         }
 
         static DataContractSerializer Serializador(Type tipo, string nombre)

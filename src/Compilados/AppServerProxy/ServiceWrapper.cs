@@ -8,7 +8,8 @@ namespace KactusDiscovery
 
         public ServiceWrapper(string server, string service)
         {
-            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.Transport);
+            binding.Security.Transport.ClientCredentialType = TcpClientCredentialType.None;
             EndpointAddress address = new EndpointAddress("net.tcp://" + server + "/" + service);
             Channel = new ChannelFactory<T>(binding, address).CreateChannel();
         }
