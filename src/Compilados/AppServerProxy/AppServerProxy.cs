@@ -12,7 +12,7 @@ namespace AppServerBridge
     [Guid("E8F84CDA-ADFA-421C-A1C1-398BA496049E")]
     public interface IAppServerProxy
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string server, string service);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -35,8 +35,8 @@ namespace AppServerBridge
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_server;
+        private string g_service;
 
         public AppServerProxy()
         {
@@ -44,7 +44,7 @@ namespace AppServerBridge
 
         void InicializaServer()
         {
-            this.Set_Appserver(g_valueA, g_valueB);
+            this.Set_Appserver(g_server, g_service);
             int resultado = this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
             if (resultado == 1)
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
@@ -283,11 +283,11 @@ namespace AppServerBridge
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string server, string service)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            com = new ServiceWrapper<ServiceReference.IAppServerService>(valueA, valueB).Channel;
+            g_server = server;
+            g_service = service;
+            com = new ServiceWrapper<ServiceReference.IAppServerService>(server, service).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
