@@ -62,7 +62,7 @@ namespace AppServerBridge
                 object resultado = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (resultado == null)
                     return DBNull.Value;
-                return (object)resultado;
+                return resultado;
             }
             catch (FaultException ex)
             {
@@ -74,7 +74,7 @@ namespace AppServerBridge
                 object resultado = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (resultado == null)
                     return DBNull.Value;
-                return (object)resultado;
+                return resultado;
             }
             catch (TimeoutException ex)
             {
@@ -82,7 +82,7 @@ namespace AppServerBridge
                 object resultado = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (resultado == null)
                     return DBNull.Value;
-                return (object)resultado;
+                return resultado;
             }
             catch (Exception ex)
             {
@@ -155,7 +155,7 @@ namespace AppServerBridge
             }
             try
             {
-                return (object)com.AS_DataRequest(ProviderName, arParams);
+                return com.AS_DataRequest(ProviderName, arParams);
             }
             catch (FaultException ex)
             {
@@ -164,7 +164,7 @@ namespace AppServerBridge
             catch (System.ServiceModel.CommunicationException ex)
             {
                 InicializaServer();
-                return (object)com.AS_DataRequest(ProviderName, arParams);
+                return com.AS_DataRequest(ProviderName, arParams);
             }
             catch (TimeoutException ex)
             {
@@ -456,8 +456,7 @@ namespace AppServerBridge
             try
             {
                 object[] arParams = (object[])pDataIN;
-                int resultado = com.GenerarRMT(arParams);
-                return resultado;
+                return com.GenerarRMT(arParams);
             }
             catch (FaultException ex)
             {
